@@ -1,0 +1,6 @@
+namespace SoldeLix.Models;
+
+public sealed record RecordingFinalizeResult(
+    string SessionDirectory,
+    string[] MicSegments,
+    string[] SystemSegments);
