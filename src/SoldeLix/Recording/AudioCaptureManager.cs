@@ -107,7 +107,7 @@ public sealed class AudioCaptureManager : IDisposable
             return;
         }
 
-        if (buffer.Source == AudioCaptureSource.Mic)
+        if (buffer.Source == AudioSource.Microphone)
         {
             _micBufferCount++;
             _micBytes += buffer.BytesRecorded;

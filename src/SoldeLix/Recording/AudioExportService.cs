@@ -88,7 +88,7 @@ public sealed class AudioExportService
 
             var buffer = new byte[UploadWaveFormat.AverageBytesPerSecond];
             int read;
-            while ((read = resampler.Read(buffer, 0, buffer.Length)) > 0)
+            while ((read = resampler.Read(buffer.AsSpan())) > 0)
             {
                 writer.Write(buffer, 0, read);
             }

@@ -52,7 +52,7 @@ public sealed class RecordingUploadService
 
         string pathname = $"recordings/{Guid.NewGuid():N}.m4a";
         string clientToken = await RequestUploadTokenAsync(pathname, authToken, ct);
-        string blobUrl = "https://blob.vercel-storage.com/" + pathname;
+        string blobUrl = Endpoints.Blob(pathname);
         AppLogger.Info("RecordingUpload", $"Uploading blob bytes; url='{blobUrl}', sourcePath='{path}', backendFileName='{backendFileName}', bytes={file.Length}");
 
         await using FileStream stream = file.OpenRead();
@@ -153,7 +153,7 @@ public sealed class RecordingUploadService
         return value.Length <= 500 ? value : value[..500];
     }
 
-    private static void AddRenbezaAuthHeaders(HttpRequestMessage request, string authToken)
+    internal static void AddRenbezaAuthHeaders(HttpRequestMessage request, string authToken)
     {
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authToken);
         request.Headers.TryAddWithoutValidation("x-auth-token", "Bearer " + authToken);

@@ -1,0 +1,7 @@
+namespace SoldeLix.Models;
+
+public enum AudioSource
+{
+    Microphone,
+    SystemOutput
+}

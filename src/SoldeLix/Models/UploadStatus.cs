@@ -1,0 +1,10 @@
+namespace SoldeLix.Models;
+
+public enum UploadStatus
+{
+    Uploading,
+    Processing,
+    Transcribing,
+    GeneratingNotes,
+    Done
+}
