@@ -20,7 +20,6 @@ public partial class App : Application
 
         AudioCapture = new AudioCaptureManager();
         MeetingDetector = new MeetingDetector();
-        MeetingDetector.Start();
         AuthStore.Instance.PropertyChanged += OnAuthPropertyChanged;
 
         var authWindow = new AuthWindow();
@@ -42,6 +41,7 @@ public partial class App : Application
         mainWindow.Show();
 
         Widget ??= new RecordingWidgetWindow();
+        MeetingDetector.Start();
         Widget.Show();
     }
 

@@ -70,7 +70,7 @@ public sealed class AuthStoreTests(StubServer stub)
         // Process.Start with UseShellExecute runs xdg-open here: this one plays the browser.
         var bin = Directory.CreateTempSubdirectory("renbeza-browser").FullName;
         var browser = Path.Combine(bin, "xdg-open");
-        File.WriteAllText(browser, "#!/bin/sh\ncurl -sfL \"$1\" > /dev/null\n");
+        File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" > \"$0.url\"\ncurl -sfL \"$1\" > /dev/null\n");
         File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
@@ -86,6 +86,8 @@ public sealed class AuthStoreTests(StubServer stub)
         Assert.True(_auth.IsAuthenticated);
         Assert.NotNull(_auth.CurrentUser);
         Assert.False(string.IsNullOrEmpty(CredentialStore.Load("AuthToken")));
+        // Windows lets ordinary users listen on localhost, not on 127.0.0.1.
+        Assert.Contains("redirect_uri=http%3A%2F%2Flocalhost%3A", File.ReadAllText(browser + ".url"));
     }
 
     [Fact]

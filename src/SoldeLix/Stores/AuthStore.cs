@@ -98,7 +98,7 @@ public sealed class AuthStore : INotifyPropertyChanged
         IsLoading = true;
         try
         {
-            var redirectUri = $"http://127.0.0.1:{FreeLoopbackPort()}/";
+            var redirectUri = $"http://localhost:{FreeLoopbackPort()}/";
             using var listener = new HttpListener();
             listener.Prefixes.Add(redirectUri);
             listener.Start();
