@@ -166,7 +166,8 @@ public sealed class AudioCaptureManager : IDisposable
                     _currentCaptureDeviceId = currentDefaultCapture.ID;
                     AppLogger.Info("DeviceMonitor", $"Initial devices; render='{currentDefaultRender.FriendlyName}', capture='{currentDefaultCapture.FriendlyName}'");
                 }
-                else if (currentDefaultRender.ID != _currentRenderDeviceId || currentDefaultCapture.ID != _currentCaptureDeviceId)
+                else if ((currentDefaultRender.ID != _currentRenderDeviceId || currentDefaultCapture.ID != _currentCaptureDeviceId)
+                    && DateTimeOffset.UtcNow >= _ignoreDeviceChangesUntil)
                 {
                     AppLogger.Warn("DeviceMonitor", $"Default audio device changed; render='{currentDefaultRender.FriendlyName}', capture='{currentDefaultCapture.FriendlyName}'");
                     _currentRenderDeviceId = currentDefaultRender.ID;
@@ -247,13 +248,21 @@ public sealed class AudioCaptureManager : IDisposable
             return null;
         }
 
-        IsRunning = false;
-        AppLogger.Info("Recording", "Stop requested; stopping mic and system capture");
+        await _restartLock.WaitAsync();
+        try
+        {
+            IsRunning = false;
+            AppLogger.Info("Recording", "Stop requested; stopping mic and system capture");
 
-        _mic?.Stop();
-        _system?.Stop();
-        _mic = null;
-        _system = null;
+            _mic?.Stop();
+            _system?.Stop();
+            _mic = null;
+            _system = null;
+        }
+        finally
+        {
+            _restartLock.Release();
+        }
 
         _channel?.Writer.TryComplete();
         _cts?.Cancel();

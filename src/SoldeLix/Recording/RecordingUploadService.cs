@@ -13,7 +13,7 @@ public sealed class RecordingUploadService
 {
     private const long MaxRecordingUploadBytes = 524288000L;
 
-    private static readonly HttpClient Http = new();
+    private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
 
     public async Task<int?> UploadSessionAsync(ExportedRecordingFiles files, CancellationToken ct = default)
     {
