@@ -126,7 +126,7 @@ public partial class RecordingWidgetWindow : Window
 
         // Re-anchor to top-right corner whenever panel size changes
         InvalidateMeasure();
-        Dispatcher.InvokeAsync(PositionTopRight, System.Windows.Threading.DispatcherPriority.Loaded);
+        Dispatcher.InvokeAsync(PositionTopRight, DispatcherPriority.Loaded);
     }
 
     // ── Timer ─────────────────────────────────────────────────────────────────
@@ -285,7 +285,7 @@ public partial class RecordingWidgetWindow : Window
             mw.NavigateTo("meeting");
 
         // Return to idle after 2 s
-        var doneTimer = new System.Windows.Threading.DispatcherTimer
+        var doneTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(2)
         };
